@@ -133,9 +133,9 @@ namespace ValnoMex
                      * notre propre fichier. */
                     if (mots.Length != 1) throw new FichierRefuse("auth-user-pass");
                     auth = true;
-                    // This is the only place quotes reach the output. fichierAuth goes in verbatim
-                    // between them.
-                    sortie.Append("auth-user-pass \"").Append(fichierAuth).Append("\"\r\n");
+                    // This is the only place quotes reach the output. openvpn reads a backslash
+                    // between them as an escape, so each one in fichierAuth is written as two.
+                    sortie.Append("auth-user-pass \"").Append(fichierAuth.Replace("\\", "\\\\")).Append("\"\r\n");
                 }
                 else sortie.Append(string.Join(" ", mots)).Append("\r\n");
             }
