@@ -48,11 +48,14 @@ namespace ValnoMex
                 UseShellExecute = false, CreateNoWindow = true,
                 WorkingDirectory = dossierOpenvpn
             };
-            processus = Process.Start(info);
-            processus.EnableRaisingEvents = true;
+            // If openvpn.exe cannot be started, the event is released here, as no Arreter follows.
+            try { processus = Process.Start(info); }
+            catch (Exception) { arret.Dispose(); arret = null; throw; }
             // Fini is raised from the Exited event, which runs on a thread other than the
-            // caller's.
+            // caller's. The handler is attached before events are turned on, so an openvpn that
+            // exits at once still raises it.
             processus.Exited += (s, e) => { if (Fini != null) Fini(); };
+            processus.EnableRaisingEvents = true;
         }
 
         public void Arreter()
@@ -73,6 +76,7 @@ namespace ValnoMex
             catch (InvalidOperationException) { }
             finally
             {
+                p.Dispose();
                 if (arret != null) arret.Dispose();
                 arret = null;
             }

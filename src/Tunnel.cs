@@ -95,67 +95,72 @@ namespace ValnoMex
 
         public void Ouvrir(Reglages r)
         {
-            // L'adresse du serveur reçoit une route hôte par le chemin actuel :
-            // le tunnel ne doit pas l'envoyer dans le tunnel lui-même.
-            IPAddress serveur = Dns.GetHostAddresses(r.Hote)
-                .OrderBy(a => a.AddressFamily == AddressFamily.InterNetwork ? 0 : 1)
-                .FirstOrDefault();
-            if (serveur == null)
+            // Le verrou tient toute l'ouverture : Fermer attend qu'elle finisse au lieu de
+            // fermer une carte que l'ouverture règle encore.
+            lock (verrou)
             {
-                throw new InvalidOperationException("serveur introuvable");
-            }
-            routeServeur = RouteVersServeur(serveur);
-            Guid numero = NumeroCarte;
-            carte = creer("ValnoMex", "Mibetix", ref numero);
-            if (carte == IntPtr.Zero)
-            {
-                throw new Win32Exception(Marshal.GetLastWin32Error(), "carte réseau non créée");
-            }
-            ulong luid;
-            luidDe(carte, out luid);
+                // L'adresse du serveur reçoit une route hôte par le chemin actuel :
+                // le tunnel ne doit pas l'envoyer dans le tunnel lui-même.
+                IPAddress serveur = Dns.GetHostAddresses(r.Hote)
+                    .OrderBy(a => a.AddressFamily == AddressFamily.InterNetwork ? 0 : 1)
+                    .FirstOrDefault();
+                if (serveur == null)
+                {
+                    throw new InvalidOperationException("serveur introuvable");
+                }
+                routeServeur = RouteVersServeur(serveur);
+                Guid numero = NumeroCarte;
+                carte = creer("ValnoMex", "Mibetix", ref numero);
+                if (carte == IntPtr.Zero)
+                {
+                    throw new Win32Exception(Marshal.GetLastWin32Error(), "carte réseau non créée");
+                }
+                ulong luid;
+                luidDe(carte, out luid);
 
-            foreach (KeyValuePair<IPAddress, int> adresse in r.Adresses)
-            {
-                AjouterAdresse(luid, adresse.Key, adresse.Value);
-            }
-            bool v6 = r.Adresses.Any(a => a.Key.AddressFamily == AddressFamily.InterNetworkV6);
-            // Une route par défaut se pose en deux moitiés d'un bit de moins :
-            // elles passent devant la route par défaut d'origine sans la
-            // remplacer.
-            foreach (KeyValuePair<IPAddress, int> route in r.Routes)
-            {
-                bool ip6 = route.Key.AddressFamily == AddressFamily.InterNetworkV6;
-                if (ip6 && !v6)
+                foreach (KeyValuePair<IPAddress, int> adresse in r.Adresses)
                 {
-                    continue;
+                    AjouterAdresse(luid, adresse.Key, adresse.Value);
                 }
-                IPAddress passerelle = ip6 ? IPAddress.IPv6Any : IPAddress.Any;
-                if (route.Value == 0)
+                bool v6 = r.Adresses.Any(a => a.Key.AddressFamily == AddressFamily.InterNetworkV6);
+                // Une route par défaut se pose en deux moitiés d'un bit de moins :
+                // elles passent devant la route par défaut d'origine sans la
+                // remplacer.
+                foreach (KeyValuePair<IPAddress, int> route in r.Routes)
                 {
-                    AjouterRoute(luid, passerelle, 1, passerelle);
-                    AjouterRoute(luid, IPAddress.Parse(ip6 ? "8000::" : "128.0.0.0"), 1, passerelle);
+                    bool ip6 = route.Key.AddressFamily == AddressFamily.InterNetworkV6;
+                    if (ip6 && !v6)
+                    {
+                        continue;
+                    }
+                    IPAddress passerelle = ip6 ? IPAddress.IPv6Any : IPAddress.Any;
+                    if (route.Value == 0)
+                    {
+                        AjouterRoute(luid, passerelle, 1, passerelle);
+                        AjouterRoute(luid, IPAddress.Parse(ip6 ? "8000::" : "128.0.0.0"), 1, passerelle);
+                    }
+                    else
+                    {
+                        AjouterRoute(luid, route.Key, route.Value, passerelle);
+                    }
                 }
-                else
+                // L'interface du tunnel passe en métrique 0 avec la MTU voulue.
+                ReglerInterface(luid, AF_INET, r.Mtu);
+                if (v6)
                 {
-                    AjouterRoute(luid, route.Key, route.Value, passerelle);
+                    ReglerInterface(luid, AF_INET6, r.Mtu);
                 }
-            }
-            // L'interface du tunnel passe en métrique 0 avec la MTU voulue.
-            ReglerInterface(luid, AF_INET, r.Mtu);
-            if (v6)
-            {
-                ReglerInterface(luid, AF_INET6, r.Mtu);
-            }
-            ReglerDns(r.Dns);
+                ReglerDns(r.Dns);
 
-            byte[] configuration = Configuration(r, serveur);
-            if (!regler(carte, configuration, (uint)configuration.Length))
-            {
-                throw new Win32Exception(Marshal.GetLastWin32Error(), "configuration refusée");
-            }
-            if (!etat(carte, 1)) // UP
-            {
-                throw new Win32Exception(Marshal.GetLastWin32Error(), "carte non allumée");
+                byte[] configuration = Configuration(r, serveur);
+                if (!regler(carte, configuration, (uint)configuration.Length))
+                {
+                    throw new Win32Exception(Marshal.GetLastWin32Error(), "configuration refusée");
+                }
+                if (!etat(carte, 1)) // UP
+                {
+                    throw new Win32Exception(Marshal.GetLastWin32Error(), "carte non allumée");
+                }
             }
         }
 

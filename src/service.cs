@@ -199,9 +199,11 @@ namespace ValnoMex {
 
         protected override void OnStop()
         {
-            // The timer is disposed before teardown so a late tick does not write actif=true after
-            // the tunnel is closed; a tick already running can still race with the final write.
-            if (minuterie != null) minuterie.Dispose();
+            // The timer is disposed before teardown, and a tick already running is waited for, so
+            // no tick writes actif=true after the tunnel is closed or races with the final write.
+            if (minuterie != null)
+                using (var fin = new ManualResetEvent(false))
+                    if (minuterie.Dispose(fin)) fin.WaitOne();
             // Set before stopping OpenVPN so its Fini handler sees a requested stop.
             arretDemande = true;
             if (tunnel != null) tunnel.Fermer();
