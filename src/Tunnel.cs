@@ -203,13 +203,13 @@ namespace ValnoMex
                 {
                     return resultat;
                 }
-                long o = BitConverter.ToInt64(config, 184);
-                long e = BitConverter.ToInt64(config, 192);
-                long h = BitConverter.ToInt64(config, 200);
-                resultat[0] = h > 0 ? new DateTime(1601, 1, 1, 0, 0, 0, DateTimeKind.Utc)
-                    .AddTicks(h).Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).Ticks / TimeSpan.TicksPerMillisecond : 0;
-                resultat[1] = e;
-                resultat[2] = o;
+                long envoyes = BitConverter.ToInt64(config, 184);
+                long recus = BitConverter.ToInt64(config, 192);
+                long poignee = BitConverter.ToInt64(config, 200);
+                resultat[0] = poignee > 0 ? new DateTime(1601, 1, 1, 0, 0, 0, DateTimeKind.Utc)
+                    .AddTicks(poignee).Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).Ticks / TimeSpan.TicksPerMillisecond : 0;
+                resultat[1] = recus;
+                resultat[2] = envoyes;
                 return resultat;
             }
         }
@@ -286,8 +286,8 @@ namespace ValnoMex
 
         private static void AjouterAdresse(ulong luid, IPAddress ip, int masque)
         {
-            const int la = 80; // dimension de MIB_UNICASTIPADDRESS_ROW
-            IntPtr p = Marshal.AllocHGlobal(la);
+            const int taille = 80; // dimension de MIB_UNICASTIPADDRESS_ROW
+            IntPtr p = Marshal.AllocHGlobal(taille);
             try
             {
                 InitializeUnicastIpAddressEntry(p);
