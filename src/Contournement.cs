@@ -20,8 +20,8 @@ namespace ValnoMex
         private const int MaxRoutes = 500;
 
         private readonly string[] noms;
-        private readonly bool a4;
-        private readonly bool a6;
+        private readonly bool chemin4;
+        private readonly bool chemin6;
         private readonly ulong luid4;
         private readonly ulong luid6;
         private readonly IPAddress passerelle4;
@@ -39,9 +39,9 @@ namespace ValnoMex
         {
             // Chaque domaine donne aussi son « www. ».
             noms = sites.SelectMany(s => new[] { s, "www." + s }).ToArray();
-            int id;
-            a4 = Tunnel.Chemin(IPAddress.Parse("1.1.1.1"), out luid4, out passerelle4, out id);
-            a6 = Tunnel.Chemin(IPAddress.Parse("2606:4700:4700::1111"), out luid6, out passerelle6, out id);
+            int erreur;
+            chemin4 = Tunnel.Chemin(IPAddress.Parse("1.1.1.1"), out luid4, out passerelle4, out erreur);
+            chemin6 = Tunnel.Chemin(IPAddress.Parse("2606:4700:4700::1111"), out luid6, out passerelle6, out erreur);
         }
 
         public void Demarrer()
@@ -92,7 +92,7 @@ namespace ValnoMex
         private void Ajouter(IPAddress ip)
         {
             bool v6 = ip.AddressFamily == AddressFamily.InterNetworkV6;
-            if (v6 ? !a6 : !a4)
+            if (v6 ? !chemin6 : !chemin4)
             {
                 return;
             }
